@@ -29,7 +29,7 @@ namespace Data.SqlSugar.Tests
             return new SqlSugarConfig { DbType = DbType.MySql, Host = "127.0.0.1", Username = "sugar", Password = "sugar-pass", Database = "sugar_test_" + name, EnableLogging = false };
         }
 
-        private static object Admin(string sql, string database)
+        private static object? Admin(string sql, string database)
         {
             using (var connection = new MySqlConnection("server=127.0.0.1;user=sugar;password=sugar-pass"))
             {
