@@ -29,9 +29,9 @@ namespace Data.SqlSugar
             if (reader.TokenType == JsonToken.String)
             {
                 string text = reader.Value.ToString();
-                // Enum.TryParse also accepts numeric strings such as "0", so a quoted number
-                // passes this branch even though it is not a name.
-                if (Enum.TryParse(typeof(DbType), text, true, out object result))
+                // Enum.TryParse also accepts numeric strings such as "0", so a quoted number is
+                // kept only when it is a defined member, as in the integer branch.
+                if (Enum.TryParse(typeof(DbType), text, true, out object result) && Enum.IsDefined(typeof(DbType), result))
                 {
                     return (DbType)result;
                 }

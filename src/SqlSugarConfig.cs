@@ -3,6 +3,7 @@ using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using SqlSugar;
 using System;
+using System.Data.Common;
 using System.Reflection;
 
 namespace Data.SqlSugar
@@ -126,9 +127,15 @@ namespace Data.SqlSugar
 
         private string GetMySqlConnectionString()
         {
-            // The values are concatenated without escaping, so a password containing ';' would
-            // split into another setting.
-            return $"server={Host};database={Database};user={Username};password={Password};charset=utf8mb4;";
+            var builder = new DbConnectionStringBuilder
+            {
+                ["server"] = Host,
+                ["database"] = Database,
+                ["user"] = Username,
+                ["password"] = Password,
+                ["charset"] = "utf8mb4"
+            };
+            return builder.ConnectionString;
         }
     }
 }

@@ -1,6 +1,7 @@
 using Logger;
 using SqlSugar;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Data.SqlSugar
 {
@@ -135,11 +136,9 @@ namespace Data.SqlSugar
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="entities"></param>
-        public void InsertAsync<T>(List<T> entities) where T : class, new()
+        public Task InsertAsync<T>(List<T> entities) where T : class, new()
         {
-            // The returned task is not awaited, so the caller cannot observe completion or
-            // failures; exceptions surface only through the OnError log.
-            GetDb().Insertable<T>(entities).ExecuteCommandAsync();
+            return GetDb().Insertable<T>(entities).ExecuteCommandAsync();
         }
 
         /// <summary>
@@ -147,9 +146,9 @@ namespace Data.SqlSugar
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="entity"></param>
-        public void InsertAsync<T>(T entity) where T : class, new()
+        public Task InsertAsync<T>(T entity) where T : class, new()
         {
-            GetDb().Insertable<T>(entity).ExecuteCommandAsync();
+            return GetDb().Insertable<T>(entity).ExecuteCommandAsync();
         }
 
         /// <summary>
@@ -159,15 +158,10 @@ namespace Data.SqlSugar
         /// <param name="entity"></param>
         public void InsertOrUpdate<T>(T entity) where T : class, new()
         {
-            // The check counts the whole table rather than looking up this entity, so once any row
-            // exists every call updates, and an entity with no matching key is not inserted.
-            if (GetCount<T>() == 0)
+            // Updateable matches the row by primary key; when none matches, the entity is inserted.
+            if (GetDb().Updateable<T>(entity).ExecuteCommand() == 0)
             {
                 Insert(entity);
-            }
-            else
-            {
-                Update(entity);
             }
         }
 
@@ -178,15 +172,9 @@ namespace Data.SqlSugar
         /// <param name="entities"></param>
         public void InsertOrUpdate<T>(List<T> entities) where T : class, new()
         {
-            // A single table-wide count decides for the whole list: an empty table inserts all
-            // entities, otherwise all are updated, including new ones.
-            if (GetCount<T>() == 0)
+            foreach (var entity in entities)
             {
-                Insert(entities);
-            }
-            else
-            {
-                Update(entities);
+                InsertOrUpdate(entity);
             }
         }
 

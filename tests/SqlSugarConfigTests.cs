@@ -29,6 +29,7 @@ namespace Data.SqlSugar.Tests
         [Theory]
         [InlineData("42")]
         [InlineData("null")]
+        [InlineData("\"42\"")]
         public void DbTypeConverterRefusesWhatNamesNoDbType(string dbType)
         {
             Assert.Throws<JsonSerializationException>(() => Load(dbType));
@@ -50,12 +51,12 @@ namespace Data.SqlSugar.Tests
                 new SqlSugarConfig { Host = "db", InstanceName = "SQLEXPRESS", Username = "u", Password = "p" }.GetSugarConfig().ConnectionString);
             var integrated = new SqlConnectionStringBuilder(
                 new SqlSugarConfig { Host = "db", IntegratedSecurity = true }.GetSugarConfig().ConnectionString);
-            var mysql = new SqlSugarConfig { DbType = DbType.MySql, Host = "127.0.0.1", Database = "shop" }.GetSugarConfig();
+            var mysql = new SqlSugarConfig { DbType = DbType.MySql, Host = "127.0.0.1", Database = "shop", Password = "p;w=d" }.GetSugarConfig();
             var builder = new MySqlConnectionStringBuilder(mysql.ConnectionString);
 
             Assert.Equal(("db\\SQLEXPRESS", "u", "p", false), (server.DataSource, server.UserID, server.Password, server.IntegratedSecurity));
             Assert.Equal(("db", "", true), (integrated.DataSource, integrated.UserID, integrated.IntegratedSecurity));
-            Assert.Equal((DbType.MySql, "127.0.0.1", "shop"), (mysql.DbType, builder.Server, builder.Database));
+            Assert.Equal((DbType.MySql, "127.0.0.1", "shop", "p;w=d"), (mysql.DbType, builder.Server, builder.Database, builder.Password));
         }
     }
 }

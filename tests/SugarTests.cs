@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 #nullable enable
@@ -109,30 +109,51 @@ namespace Data.SqlSugar.Tests
         }
 
         [Fact]
-        public void InsertsOneAndManyRowsAndAsyncToo()
+        public async Task InsertsOneAndManyRowsAndAsyncToo()
         {
             var sugar = Fresh(Config("insert"));
 
             sugar.Insert(new UserRow { Id = 1, UserName = "one" });
             sugar.Insert(Rows(2, 2));
-            sugar.InsertAsync(new UserRow { Id = 4 });
-            sugar.InsertAsync(Rows(5, 2));
+            await sugar.InsertAsync(new UserRow { Id = 4 });
+            await sugar.InsertAsync(Rows(5, 2));
 
-            Assert.True(SpinWait.SpinUntil(() => sugar.GetCount<UserRow>() == 6, 10000));
+            Assert.Equal(6, sugar.GetCount<UserRow>());
             Assert.Equal("one", sugar.GetAll<UserRow>()[0].UserName);
         }
 
         [Fact]
-        public void UpdatesAndInsertsOrUpdatesByKey()
+        public async Task AFailedInsertAsyncThrowsToTheAwaitingCaller()
+        {
+            var config = Config("insert");
+            config.Password = "wrong";
+
+            await Assert.ThrowsAnyAsync<Exception>(() => new Sugar(config).InsertAsync(new UserRow()));
+        }
+
+        [Fact]
+        public void UpdatesOneAndManyRowsByKey()
         {
             var sugar = Fresh(Config("update"));
+            sugar.Insert(Rows(1, 3));
 
-            sugar.InsertOrUpdate(Rows(1, 3));
             sugar.Update(new UserRow { Id = 1, UserName = "a" });
             sugar.Update(new List<UserRow> { new UserRow { Id = 2, UserName = "b", Note = "n" } });
-            sugar.InsertOrUpdate(new UserRow { Id = 3, UserName = "c" });
 
-            Assert.Equal("a,bn,c", string.Join(",", sugar.GetAll<UserRow>().Select(r => r.UserName + r.Note)));
+            Assert.Equal("a,bn,user3", string.Join(",", sugar.GetAll<UserRow>().Select(r => r.UserName + r.Note)));
+        }
+
+        [Fact]
+        public void InsertOrUpdateIntoANonEmptyTableInsertsNewKeysAndUpdatesKnownOnes()
+        {
+            var sugar = Fresh(Config("upsert"));
+            sugar.Insert(Rows(1, 2));
+
+            sugar.InsertOrUpdate(new UserRow { Id = 1, UserName = "a" });
+            sugar.InsertOrUpdate(new UserRow { Id = 3, UserName = "c" });
+            sugar.InsertOrUpdate(new List<UserRow> { new UserRow { Id = 2, UserName = "b" }, new UserRow { Id = 4, UserName = "d" } });
+
+            Assert.Equal("a,b,c,d", string.Join(",", sugar.GetAll<UserRow>().Select(r => r.UserName)));
         }
 
         [Fact]
